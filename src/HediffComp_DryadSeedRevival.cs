@@ -120,7 +120,7 @@ namespace DryadXenotypeRework
             if (Pawn != null && !DryadAgeUtility.CanCarryDryadXenotype(Pawn))
             {
                 CancelPendingRevival(DryadRevivalCancelReason.InvalidHost, clearRetentionState: true, removeDormancyMarkerImmediately: true);
-                DryadAgeUtility.EnsureNoChildHeartwoodImplant(Pawn, removeQuickenedGlandFromCorpse: false);
+                DryadAgeUtility.EnsureNoChildHeartwoodImplant(Pawn, notifyCancellation: false);
                 return;
             }
 
@@ -256,7 +256,7 @@ namespace DryadXenotypeRework
             if (!DryadAgeUtility.CanCarryDryadXenotype(Pawn))
             {
                 CancelPendingRevival(DryadRevivalCancelReason.InvalidHost, clearRetentionState: true, removeDormancyMarkerImmediately: true);
-                DryadAgeUtility.EnsureNoChildHeartwoodImplant(Pawn, removeQuickenedGlandFromCorpse: false);
+                DryadAgeUtility.EnsureNoChildHeartwoodImplant(Pawn, notifyCancellation: false);
                 return;
             }
 
@@ -281,7 +281,7 @@ namespace DryadXenotypeRework
             if (!DryadAgeUtility.CanCarryDryadXenotype(Pawn))
             {
                 CancelPendingRevival(DryadRevivalCancelReason.InvalidHost, clearRetentionState: true, removeDormancyMarkerImmediately: true);
-                DryadAgeUtility.EnsureNoChildHeartwoodImplant(Pawn, removeQuickenedGlandFromCorpse: false);
+                DryadAgeUtility.EnsureNoChildHeartwoodImplant(Pawn, notifyCancellation: false);
                 return;
             }
 
