@@ -16,8 +16,18 @@ namespace Verse
         public List<CompProperties> comps = new List<CompProperties>();
         public ThingCategory category;
         public int stackLimit = 1;
+        public GraphicData graphicData;
         public float Altitude => 0f;
     }
+
+    /// <summary>Only names the texture; nothing is drawn.</summary>
+    public class GraphicData
+    {
+        public string texPath;
+        public Type graphicClass;
+    }
+
+    public class Graphic_Single { }
 
     public class RaceProperties
     {
@@ -150,6 +160,7 @@ namespace RimWorld
 
     public class ThoughtDef : Def
     {
+        public Type thoughtClass;
         public float durationDays;
         public List<ThoughtStage> stages;
     }

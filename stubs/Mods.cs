@@ -170,6 +170,14 @@ namespace RimWorld
         public abstract void DoEffect(Pawn usedBy);
     }
 
+    public class CompProperties_Usable : CompProperties
+    {
+        public string useLabel;
+        public CompProperties_Usable() { compClass = typeof(CompUsable); }
+    }
+
+    public class CompProperties_UseEffect : CompProperties { }
+
     public class CompUsable : ThingComp
     {
         /// <summary>Runs every use effect of the parent thing on the user, then uses the thing up.</summary>

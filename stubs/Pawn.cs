@@ -559,6 +559,8 @@ namespace Verse
         public Pawn otherPawn;
     }
 
+    public class Thought_MemorySocial : Thought_Memory { }
+
     public class Verb { public Tool tool; }
 
     public class VerbTracker
