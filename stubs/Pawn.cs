@@ -69,7 +69,7 @@ namespace Verse
         public string KindLabel => kindDef?.label;
         public DevelopmentalStage DevelopmentalStage => ageTracker.CurLifeStage;
         public List<Tool> Tools => def.tools;
-        public override string LabelShort => Name?.ToStringShort ?? base.LabelShort;
+        public override string Label => Name?.ToStringShort ?? base.Label;
 
         public void SetFaction(Faction newFaction, Pawn recruiter = null) => factionInt = newFaction;
         public void SetFactionDirect(Faction newFaction) => factionInt = newFaction;
