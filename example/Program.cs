@@ -74,11 +74,10 @@ Current.ProgramState = ProgramState.Playing;
 
 Pawn MakePawn(Faction faction, XenotypeDef xenotype, float age, int x)
 {
-    Pawn pawn = PawnGenerator.GeneratePawn(new PawnGenerationRequest(PawnKindDefOf(faction), faction) { ForcedXenotype = xenotype, FixedBiologicalAge = age, FixedGender = Gender.Male });
+    Pawn pawn = PawnGenerator.GeneratePawn(new PawnGenerationRequest(faction.def.basicMemberKind, faction) { ForcedXenotype = xenotype, FixedBiologicalAge = age, FixedGender = Gender.Male });
     if (x >= 0) GenSpawn.Spawn(pawn, new IntVec3(x, 0, 20), map);
     return pawn;
 }
-PawnKindDef PawnKindDefOf(Faction faction) => (faction ?? player).def.basicMemberKind;
 XenotypeDef dryad = DryadXenotypeReworkDefOf.DXR_Dryad;
 
 // 3 and 5. Generated dryads.

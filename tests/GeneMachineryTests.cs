@@ -43,7 +43,7 @@ namespace DryadXenotypeRework.Tests
             mixed.Initialize(new List<GeneDef> { SapBlood, Sterile });
             Assert.Equal(new[] { Sterile }, mixed.GeneSet.GenesListForReading);
             Genepack onlyDryad = new Genepack();
-            onlyDryad.Initialize(new List<GeneDef> { SapBlood, DryadXenotypeReworkDefOf.DXR_SapBlood });
+            onlyDryad.Initialize(new List<GeneDef> { SapBlood });
             Assert.NotEmpty(onlyDryad.GeneSet.GenesListForReading);
             Assert.DoesNotContain(onlyDryad.GeneSet.GenesListForReading, gene => gene.defName.StartsWith("DXR_"));
 

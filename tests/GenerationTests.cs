@@ -23,7 +23,7 @@ namespace DryadXenotypeRework.Tests
         [Fact]
         public void ChildrenCannotTakeTheDryadXenotype()
         {
-            Map map = NewGame();
+            NewGame();
             Pawn generatedChild = MakePawn(Dryad, age: 10f);
             Assert.Equal(XenotypeDefOf.Baseliner, generatedChild.genes.Xenotype);
             Assert.Empty(generatedChild.health.hediffSet.hediffs);

@@ -11,7 +11,7 @@ namespace DryadXenotypeRework.Tests
     {
         private static ThingDef SeedDef => DryadXenotypeReworkDefOf.DXR_DryadSeed;
 
-        private static int TicksUntilFirstSeed(Map map, int limit)
+        private static int TicksUntilFirstSeed(int limit)
         {
             int start = Find.TickManager.TicksGame;
             while (!Find.Maps[0].things.Any(t => t.def == SeedDef) && Find.TickManager.TicksGame - start < limit)
@@ -27,7 +27,7 @@ namespace DryadXenotypeRework.Tests
             Map map = NewGame();
             Spawn(MakePawn(null), map, 30);
             Spawn(MakePawn(Dryad), map, 10);
-            int defaultTicks = TicksUntilFirstSeed(map, 17 * GenDate.TicksPerDay);
+            int defaultTicks = TicksUntilFirstSeed(17 * GenDate.TicksPerDay);
             Assert.InRange(defaultTicks, 14 * GenDate.TicksPerDay, 16 * GenDate.TicksPerDay);
             Thing seed = map.things.Single(t => t.def == SeedDef);
             Assert.Equal(new IntVec3(10, 0, 20), seed.Position);
@@ -35,7 +35,7 @@ namespace DryadXenotypeRework.Tests
             map = NewGame();
             EditSettings(("Days between dryad seeds", 2));
             Spawn(MakePawn(Dryad), map, 10);
-            Assert.InRange(TicksUntilFirstSeed(map, 4 * GenDate.TicksPerDay), 1 * GenDate.TicksPerDay, 3 * GenDate.TicksPerDay);
+            Assert.InRange(TicksUntilFirstSeed(4 * GenDate.TicksPerDay), 1 * GenDate.TicksPerDay, 3 * GenDate.TicksPerDay);
         }
 
         [Fact]
@@ -52,7 +52,7 @@ namespace DryadXenotypeRework.Tests
             Tick(2 * GenDate.TicksPerDay);
             Assert.DoesNotContain(map.things, t => t.def == SeedDef);
             map.things.First(t => t.Position == new IntVec3(12, 0, 21)).DeSpawn();
-            Assert.InRange(TicksUntilFirstSeed(map, 400), 1, 250);
+            Assert.InRange(TicksUntilFirstSeed(400), 1, 250);
             Assert.Equal(new IntVec3(12, 0, 21), map.things.Single(t => t.def == SeedDef).Position);
         }
 
@@ -73,7 +73,7 @@ namespace DryadXenotypeRework.Tests
                     GameDataSaveLoader.LoadGame(save);
                     Rand.Seed = 99;
                 }
-                results[run] = TicksUntilFirstSeed(Find.Maps[0], 22 * GenDate.TicksPerDay);
+                results[run] = TicksUntilFirstSeed(22 * GenDate.TicksPerDay);
             }
 
             Assert.Equal(results[0], results[1]);

@@ -74,20 +74,20 @@ namespace DryadXenotypeRework.Tests
             Listing_Standard.UserInput.Clear();
         }
 
-        internal static Pawn MakePawn(XenotypeDef xenotype, float age = 30f, Faction faction = null, Gender gender = Gender.Male)
+        internal static Pawn MakePawn(XenotypeDef xenotype, float age = 30f, Faction faction = null)
         {
             faction ??= Player;
             return PawnGenerator.GeneratePawn(new PawnGenerationRequest(faction.def.basicMemberKind, faction)
             {
                 ForcedXenotype = xenotype,
                 FixedBiologicalAge = age,
-                FixedGender = gender
+                FixedGender = Gender.Male
             });
         }
 
-        internal static Pawn Spawn(Pawn pawn, Map map, int x, int z = 20)
+        internal static Pawn Spawn(Pawn pawn, Map map, int x)
         {
-            GenSpawn.Spawn(pawn, new IntVec3(x, 0, z), map);
+            GenSpawn.Spawn(pawn, new IntVec3(x, 0, 20), map);
             return pawn;
         }
 
