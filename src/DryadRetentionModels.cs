@@ -260,6 +260,7 @@ namespace DryadXenotypeRework
         private HediffDef missingPartLastInjuryDef;
         private bool missingPartIsFresh;
         private bool injuryDestroysBodyParts;
+        private bool injuryIsPermanent;
         /// <summary>
         /// Saved under the key "snapshot". When restoreFromLegacySnapshot is true, Restore rebuilds
         /// the hediff from this copy instead of from the scalar fields.
@@ -340,6 +341,7 @@ namespace DryadXenotypeRework
             Scribe_Defs.Look(ref missingPartLastInjuryDef, "missingPartLastInjuryDef");
             Scribe_Values.Look(ref missingPartIsFresh, "missingPartIsFresh");
             Scribe_Values.Look(ref injuryDestroysBodyParts, "injuryDestroysBodyParts");
+            Scribe_Values.Look(ref injuryIsPermanent, "injuryIsPermanent");
             Scribe_Deep.Look(ref legacySnapshot, "snapshot");
             Scribe_Values.Look(ref restoreFromLegacySnapshot, "restoreFromLegacySnapshot");
 
@@ -417,6 +419,7 @@ namespace DryadXenotypeRework
             if (source is Hediff_Injury injury)
             {
                 retained.injuryDestroysBodyParts = injury.destroysBodyParts;
+                retained.injuryIsPermanent = injury.IsPermanent();
             }
 
             return retained;
@@ -454,6 +457,11 @@ namespace DryadXenotypeRework
             if (target is Hediff_Injury injury)
             {
                 injury.destroysBodyParts = injuryDestroysBodyParts;
+                HediffComp_GetsPermanent permanence = injury.TryGetComp<HediffComp_GetsPermanent>();
+                if (permanence != null)
+                {
+                    permanence.IsPermanent = injuryIsPermanent;
+                }
             }
         }
 
@@ -539,6 +547,7 @@ namespace DryadXenotypeRework
             missingPartLastInjuryDef = converted.missingPartLastInjuryDef;
             missingPartIsFresh = converted.missingPartIsFresh;
             injuryDestroysBodyParts = converted.injuryDestroysBodyParts;
+            injuryIsPermanent = converted.injuryIsPermanent;
         }
     }
 

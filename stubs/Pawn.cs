@@ -385,17 +385,22 @@ namespace Verse
         public virtual void CompExposeData() { }
     }
 
+    public class HediffComp_GetsPermanent : HediffComp
+    {
+        public bool IsPermanent { get; set; }
+
+        public override void CompExposeData()
+        {
+            bool isPermanent = IsPermanent;
+            Scribe_Values.Look(ref isPermanent, "isPermanent");
+            IsPermanent = isPermanent;
+        }
+    }
+
     public class Hediff_Injury : HediffWithComps
     {
         public bool destroysBodyParts;
-        public bool permanent;
-        public override float BleedRate => permanent ? 0f : Severity * 0.1f;
-
-        public override void ExposeData()
-        {
-            base.ExposeData();
-            Scribe_Values.Look(ref permanent, "permanent");
-        }
+        public override float BleedRate => this.IsPermanent() ? 0f : Severity * 0.1f;
     }
 
     public class Hediff_MissingPart : HediffWithComps
@@ -409,7 +414,7 @@ namespace Verse
 
     public static class HediffUtility
     {
-        public static bool IsPermanent(this Hediff hediff) => hediff is Hediff_Injury injury && injury.permanent;
+        public static bool IsPermanent(this Hediff hediff) => (hediff as HediffWithComps)?.TryGetComp<HediffComp_GetsPermanent>()?.IsPermanent == true;
     }
 
     public static class HediffMaker

@@ -146,6 +146,24 @@ namespace DryadXenotypeRework.Tests
         }
 
         [Fact]
+        public void RetainedScarIsRestoredPermanent()
+        {
+            Map map = NewGame();
+            Pawn pawn = Spawn(MakePawn(Dryad), map, 10);
+            Hediff scar = AddHediff(pawn, HostHediff("Cut"), Part(pawn, "Hand", BodyPartGroupDefOf.LeftHand));
+            ((HediffWithComps)scar).TryGetComp<HediffComp_GetsPermanent>().IsPermanent = true;
+            var retained = new DryadRevivalRetentionState();
+            retained.Capture(pawn, null, null);
+
+            // The host can drop a scar on resurrection; the retained copy must come back as a scar.
+            pawn.health.RemoveHediff(scar);
+            retained.Restore(pawn);
+            Hediff restored = pawn.health.hediffSet.GetFirstHediffOfDef(HostHediff("Cut"));
+            Assert.True(restored.IsPermanent());
+            Assert.Equal(0f, restored.BleedRate);
+        }
+
+        [Fact]
         public void PendingRevivalSurvivesSaveAndLoad()
         {
             Map map = NewGame();
