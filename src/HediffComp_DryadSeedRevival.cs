@@ -151,16 +151,15 @@ namespace DryadXenotypeRework
 
         /// <summary>
         /// When revivalInProgress is set, the resurrection is this component's own, so it is marked
-        /// consumed and retained state is left for AttemptRevival to restore. Otherwise revival
-        /// stays available: retained state and faction are cleared so the next death captures them
-        /// fresh.
+        /// consumed and retained state and trade origin are left for AttemptRevival to use.
+        /// Otherwise revival stays available: trade origin, retained state and faction are cleared
+        /// so the next death captures them fresh.
         /// </summary>
         public void OnResurrected()
         {
             RemoveDormancyMarker();
             revivalTick = -1;
             DryadRevivalManager.Unregister(Pawn);
-            offMapOriginState?.ClearTradeLordOrigin();
 
             if (revivalInProgress)
             {
@@ -169,6 +168,7 @@ namespace DryadXenotypeRework
                 return;
             }
 
+            offMapOriginState?.ClearTradeLordOrigin();
             retainedState = null;
             revivalFaction = null;
             revivalFactionCaptured = false;
