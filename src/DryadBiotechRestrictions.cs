@@ -525,7 +525,7 @@ namespace DryadXenotypeRework
                         options.Add(new FloatMenuOption(
                             absorber.LabelCap + ": " + DryadBiotechRestrictions.DryadXenogermUseRejection(),
                             null,
-                            (Thing)absorber,
+                            absorber,
                             Color.white));
                         continue;
                     }
@@ -535,7 +535,7 @@ namespace DryadXenotypeRework
                         options.Add(new FloatMenuOption(
                             absorber.LabelCap + ": " + "IdeoligionForbids".Translate(),
                             null,
-                            (Thing)absorber,
+                            absorber,
                             Color.white));
                         continue;
                     }
@@ -546,7 +546,7 @@ namespace DryadXenotypeRework
                         {
                             ConfirmOrGiveReimplantJob(absorber, caster);
                         },
-                        (Thing)absorber,
+                        absorber,
                         Color.white));
                 }
             }

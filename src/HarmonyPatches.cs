@@ -37,7 +37,7 @@ namespace DryadXenotypeRework
 			}
 			// A FloatMenuOption with a null action is shown disabled, so the player sees the
 			// reason but cannot choose it.
-			__result = new FloatMenuOption($"{"CannotAbsorbXenogerm".Translate(((object)clickedPawn).Named("PAWN"))}: {DryadBiotechRestrictions.DryadXenogermUseRejection()}", null);
+			__result = new FloatMenuOption($"{"CannotAbsorbXenogerm".Translate(clickedPawn.Named("PAWN"))}: {DryadBiotechRestrictions.DryadXenogermUseRejection()}", null);
 			return false;
 		}
 	}
@@ -50,7 +50,7 @@ namespace DryadXenotypeRework
 		{
 			// Only the lord's own reimplant target is handled, and both pawns need gene trackers;
 			// in every other case the original options are built as usual.
-			if ((object)__instance.Data.target != (object)requester || requester.genes == null || current.genes == null)
+			if (__instance.Data.target != requester || requester.genes == null || current.genes == null)
 			{
 				return true;
 			}
@@ -66,7 +66,7 @@ namespace DryadXenotypeRework
 
 		private static IEnumerable<FloatMenuOption> DryadQuestReimplantRejection(Pawn requester)
 		{
-			yield return new FloatMenuOption($"{"AcceptXenogerm".Translate((NamedArgument)(Thing)requester)}: {DryadBiotechRestrictions.DryadXenogermUseRejection()}", null);
+			yield return new FloatMenuOption($"{"AcceptXenogerm".Translate(requester)}: {DryadBiotechRestrictions.DryadXenogermUseRejection()}", null);
 		}
 	}
 
@@ -140,11 +140,11 @@ namespace DryadXenotypeRework
 		{
 			if (map != null)
 			{
-				if ((object)filthDef == ThingDefOf.Filth_Blood)
+				if (filthDef == ThingDefOf.Filth_Blood)
 				{
 					TryUseSapBlood(ref filthDef, cell, map, source, BloodKind.Pool);
 				}
-				else if ((object)filthDef == ThingDefOf.Filth_BloodSmear)
+				else if (filthDef == ThingDefOf.Filth_BloodSmear)
 				{
 					TryUseSapBlood(ref filthDef, cell, map, source, BloodKind.Smear);
 				}
@@ -166,7 +166,7 @@ namespace DryadXenotypeRework
 			{
 				ThingDef thingDef = filthDef;
 				RedirectSapBloodFilth(ref filthDef, cell, map, source);
-				if ((object)filthDef != thingDef)
+				if (filthDef != thingDef)
 				{
 					break;
 				}
@@ -708,7 +708,7 @@ namespace DryadXenotypeRework
 			}
 			// This goes through the AddObligation prefix above, so it is still blocked if an
 			// anchor asks for suppression. Slaves get the obligation without a letter.
-			precept_Ritual.AddObligation(new RitualObligation(precept_Ritual, (TargetInfo)(Thing)pawn, true)
+			precept_Ritual.AddObligation(new RitualObligation(precept_Ritual, pawn, true)
 			{
 				sendLetter = !pawn.IsSlave
 			});
@@ -725,7 +725,7 @@ namespace DryadXenotypeRework
 			// never gets both kinds.
 			if (!HasObligationFor(pawn.Ideo?.GetPrecept(PreceptDefOf.Funeral) as Precept_Ritual, pawn))
 			{
-				precept_Ritual.AddObligation(new RitualObligation(precept_Ritual, (TargetInfo)(Thing)pawn, true));
+				precept_Ritual.AddObligation(new RitualObligation(precept_Ritual, pawn, true));
 			}
 		}
 
@@ -838,7 +838,7 @@ namespace DryadXenotypeRework
 				{
 					if (lendPart.LentColonistsListForReading.Contains(pawn))
 					{
-						taggedString += "\n\n" + "LentColonistDied".Translate(((object)pawn).Named("PAWN"), lendPart.lendColonistsToFaction.Named("FACTION"));
+						taggedString += "\n\n" + "LentColonistDied".Translate(pawn.Named("PAWN"), lendPart.lendColonistsToFaction.Named("FACTION"));
 						quest = lendPart.quest;
 						break;
 					}
@@ -851,7 +851,7 @@ namespace DryadXenotypeRework
 				TaggedString taggedString2 = "Death".Translate() + ": " + pawn.LabelShortCap;
 				if (caravan != null)
 				{
-					Messages.Message("MessageCaravanDeathCorpseAddedToInventory".Translate(((object)pawn).Named("PAWN")), caravan, MessageTypeDefOf.PawnDeath);
+					Messages.Message("MessageCaravanDeathCorpseAddedToInventory".Translate(pawn.Named("PAWN")), caravan, MessageTypeDefOf.PawnDeath);
 				}
 				Hediff_DeathRefusal firstHediff = pawn.health.hediffSet.GetFirstHediff<Hediff_DeathRefusal>();
 				// Ideo precept text is added only when there is no death refusal hediff; in that
@@ -864,13 +864,13 @@ namespace DryadXenotypeRework
 						// funeral that is still on hold.
 						if (!DryadFuneralObligationUtility.IsFuneralPreceptDef(precepts.def) && !string.IsNullOrWhiteSpace(precepts.def.extraTextPawnDeathLetter))
 						{
-							taggedString += "\n\n" + precepts.def.extraTextPawnDeathLetter.Formatted(((object)pawn).Named("PAWN"));
+							taggedString += "\n\n" + precepts.def.extraTextPawnDeathLetter.Formatted(pawn.Named("PAWN"));
 						}
 					}
 				}
 				if (firstHediff != null)
 				{
-					taggedString += "\n\n" + "SelfResurrectText".Translate(((object)pawn).Named("PAWN"));
+					taggedString += "\n\n" + "SelfResurrectText".Translate(pawn.Named("PAWN"));
 				}
 				// Named animals get their kind label appended to the letter title.
 				if (pawn.Name != null && !pawn.Name.Numerical && pawn.RaceProps.Animal)
@@ -878,11 +878,11 @@ namespace DryadXenotypeRework
 					taggedString2 += " (" + pawn.KindLabel + ")";
 				}
 				pawn.relations?.CheckAppendBondedAnimalDiedInfo(ref taggedString, ref taggedString2);
-				Find.LetterStack.ReceiveLetter(taggedString2, taggedString, LetterDefOf.Death, (LookTargets)(Thing)pawn, (Faction)null, quest);
+				Find.LetterStack.ReceiveLetter(taggedString2, taggedString, LetterDefOf.Death, pawn, null, quest);
 			}
 			else
 			{
-				Messages.Message(taggedString, (LookTargets)(Thing)pawn, MessageTypeDefOf.PawnDeath);
+				Messages.Message(taggedString, pawn, MessageTypeDefOf.PawnDeath);
 			}
 		}
 	}
