@@ -164,9 +164,9 @@ namespace DryadXenotypeRework
 			}
 			foreach (string source in sources)
 			{
-				ThingDef thingDef = filthDef;
+				ThingDef previousFilthDef = filthDef;
 				RedirectSapBloodFilth(ref filthDef, cell, map, source);
-				if (filthDef != thingDef)
+				if (filthDef != previousFilthDef)
 				{
 					break;
 				}
@@ -179,10 +179,10 @@ namespace DryadXenotypeRework
 			{
 				// The sap def is applied only if it is loaded; otherwise the vanilla blood def
 				// stays.
-				ThingDef thingDef = ((bloodKind == BloodKind.Smear) ? DryadXenotypeReworkDefOf.DXR_Filth_DryadSapSmear : DryadXenotypeReworkDefOf.DXR_Filth_DryadSap);
-				if (thingDef != null)
+				ThingDef sapDef = bloodKind == BloodKind.Smear ? DryadXenotypeReworkDefOf.DXR_Filth_DryadSapSmear : DryadXenotypeReworkDefOf.DXR_Filth_DryadSap;
+				if (sapDef != null)
 				{
-					filthDef = thingDef;
+					filthDef = sapDef;
 				}
 			}
 		}
@@ -237,9 +237,9 @@ namespace DryadXenotypeRework
 			int matches = 0;
 			Pawn match = null;
 			// useCenter is false because the centre cell was already checked by the cell tier.
-			foreach (IntVec3 item in GenRadial.RadialCellsAround(cell, SourceLabelLocalSearchRadius, useCenter: false))
+			foreach (IntVec3 nearbyCell in GenRadial.RadialCellsAround(cell, SourceLabelLocalSearchRadius, useCenter: false))
 			{
-				CountLabelMatchesOnCell(item, map, source, ref match, ref matches);
+				CountLabelMatchesOnCell(nearbyCell, map, source, ref match, ref matches);
 			}
 			shouldUseSapBlood = matches == 1 && HasSapBlood(match);
 			return matches > 0;
@@ -256,17 +256,17 @@ namespace DryadXenotypeRework
 			IReadOnlyList<Pawn> spawnedPawns = map.mapPawns?.AllPawnsSpawned;
 			if (spawnedPawns != null)
 			{
-				foreach (Pawn item in spawnedPawns)
+				foreach (Pawn spawnedPawn in spawnedPawns)
 				{
-					CountLabelMatch(item, source, ref match, ref matches);
+					CountLabelMatch(spawnedPawn, source, ref match, ref matches);
 				}
 			}
 			List<Thing> corpses = map.listerThings?.ThingsInGroup(ThingRequestGroup.Corpse);
 			if (corpses != null)
 			{
-				foreach (Thing item2 in corpses)
+				foreach (Thing thing in corpses)
 				{
-					Corpse corpse = item2 as Corpse;
+					Corpse corpse = thing as Corpse;
 					CountLabelMatch(corpse?.InnerPawn, source, ref match, ref matches);
 				}
 			}
@@ -275,9 +275,9 @@ namespace DryadXenotypeRework
 				List<Pawn> worldPawns = Find.WorldPawns?.AllPawnsAliveOrDead;
 				if (worldPawns != null)
 				{
-					foreach (Pawn item3 in worldPawns)
+					foreach (Pawn worldPawn in worldPawns)
 					{
-						CountLabelMatch(item3, source, ref match, ref matches);
+						CountLabelMatch(worldPawn, source, ref match, ref matches);
 					}
 				}
 			}
@@ -298,7 +298,7 @@ namespace DryadXenotypeRework
 			for (int i = 0; i < thingList.Count; i++)
 			{
 				Pawn pawn;
-				if (!(thingList[i] is Pawn pawn2))
+				if (!(thingList[i] is Pawn livePawn))
 				{
 					if (!(thingList[i] is Corpse corpse))
 					{
@@ -312,7 +312,7 @@ namespace DryadXenotypeRework
 				}
 				else
 				{
-					pawn = pawn2;
+					pawn = livePawn;
 				}
 				CountLabelMatch(pawn, source, ref match, ref matches);
 			}
@@ -345,7 +345,7 @@ namespace DryadXenotypeRework
 			for (int i = 0; i < thingList.Count; i++)
 			{
 				Pawn pawn;
-				if (!(thingList[i] is Pawn pawn2))
+				if (!(thingList[i] is Pawn livePawn))
 				{
 					if (!(thingList[i] is Corpse corpse))
 					{
@@ -359,7 +359,7 @@ namespace DryadXenotypeRework
 				}
 				else
 				{
-					pawn = pawn2;
+					pawn = livePawn;
 				}
 				if (HasSapBlood(pawn))
 				{
@@ -398,12 +398,12 @@ namespace DryadXenotypeRework
 			}
 			if ((___pawn.Spawned || ___pawn.ParentHolder is Pawn_CarryTracker) && ___pawn.SpawnedOrAnyParentSpawned)
 			{
-				ThingDef thingDef = DryadBloodUtility.BloodDefFor(___pawn);
-				if (thingDef != null)
+				ThingDef bloodDef = DryadBloodUtility.BloodDefFor(___pawn);
+				if (bloodDef != null)
 				{
 					// The def passed here is already sap, not vanilla blood, so the TryMakeFilth
 					// prefixes below leave it as it is.
-					FilthMaker.TryMakeFilth(___pawn.PositionHeld, ___pawn.MapHeld, thingDef, ___pawn.LabelIndefinite(), 1, FilthSourceFlags.None);
+					FilthMaker.TryMakeFilth(___pawn.PositionHeld, ___pawn.MapHeld, bloodDef, ___pawn.LabelIndefinite(), 1, FilthSourceFlags.None);
 				}
 			}
 			return false;
@@ -420,22 +420,22 @@ namespace DryadXenotypeRework
 			{
 				return true;
 			}
-			ThingDef thingDef = DryadBloodUtility.BloodSmearDefFor(___pawn);
-			if (thingDef == null)
+			ThingDef smearDef = DryadBloodUtility.BloodSmearDefFor(___pawn);
+			if (smearDef == null)
 			{
 				// The last drop position still moves forward even when nothing is dropped, so the
 				// next smear's angle is measured from here.
 				___lastSmearDropPos = ___pawn.DrawPos;
 				return false;
 			}
-			FilthMaker.TryMakeFilth(___pawn.PositionHeld, ___pawn.MapHeld, thingDef, out var resultFilth, ___pawn.LabelIndefinite(), FilthSourceFlags.None);
+			FilthMaker.TryMakeFilth(___pawn.PositionHeld, ___pawn.MapHeld, smearDef, out var resultFilth, ___pawn.LabelIndefinite(), FilthSourceFlags.None);
 			if (resultFilth != null)
 			{
 				// The angle points from the previous drop to the current draw position; on the
 				// first smear there is no previous drop, so the pather's last move direction is
 				// used.
-				float num = (___lastSmearDropPos.HasValue ? (___lastSmearDropPos.Value - ___pawn.DrawPos).AngleFlat() : ___pawn.pather.lastMoveDirection);
-				resultFilth.SetOverrideDrawPositionAndRotation(___pawn.DrawPos.WithY(thingDef.Altitude), num);
+				float angle = ___lastSmearDropPos.HasValue ? (___lastSmearDropPos.Value - ___pawn.DrawPos).AngleFlat() : ___pawn.pather.lastMoveDirection;
+				resultFilth.SetOverrideDrawPositionAndRotation(___pawn.DrawPos.WithY(smearDef.Altitude), angle);
 				___lastSmearDropPos = ___pawn.DrawPos;
 			}
 			return false;
@@ -564,18 +564,18 @@ namespace DryadXenotypeRework
 				return false;
 			}
 			Pawn innerPawn = corpse.InnerPawn;
-			List<Hediff> list = innerPawn?.health?.hediffSet?.hediffs;
-			if (list == null)
+			List<Hediff> hediffs = innerPawn?.health?.hediffSet?.hediffs;
+			if (hediffs == null)
 			{
 				return false;
 			}
-			for (int i = 0; i < list.Count; i++)
+			for (int i = 0; i < hediffs.Count; i++)
 			{
-				if (list[i] is IDryadSeedAnchor anchor && anchor.ShouldRemainRegistered)
+				if (hediffs[i] is IDryadSeedAnchor anchor && anchor.ShouldRemainRegistered)
 				{
 					return true;
 				}
-				if (list[i]?.def == DryadXenotypeReworkDefOf.DXR_DryadDormantSeed && innerPawn?.Dead == true && DryadRevivalManager.IsRegistered(innerPawn))
+				if (hediffs[i]?.def == DryadXenotypeReworkDefOf.DXR_DryadDormantSeed && innerPawn?.Dead == true && DryadRevivalManager.IsRegistered(innerPawn))
 				{
 					return true;
 				}
@@ -681,14 +681,14 @@ namespace DryadXenotypeRework
 		/// </summary>
 		private static bool IsPawnAwaitingRevival(Pawn pawn)
 		{
-			List<Hediff> list = pawn?.health?.hediffSet?.hediffs;
-			if (list == null)
+			List<Hediff> hediffs = pawn?.health?.hediffSet?.hediffs;
+			if (hediffs == null)
 			{
 				return false;
 			}
-			for (int i = 0; i < list.Count; i++)
+			for (int i = 0; i < hediffs.Count; i++)
 			{
-				if (list[i] is IDryadSeedAnchor anchor && anchor.ShouldSuppressFuneralUntilResolved)
+				if (hediffs[i] is IDryadSeedAnchor anchor && anchor.ShouldSuppressFuneralUntilResolved)
 				{
 					return true;
 				}
@@ -698,17 +698,17 @@ namespace DryadXenotypeRework
 
 		private static void TryAddStandardFuneral(Pawn pawn)
 		{
-			Precept_Ritual precept_Ritual = pawn.Ideo?.GetPrecept(PreceptDefOf.Funeral) as Precept_Ritual;
+			Precept_Ritual funeral = pawn.Ideo?.GetPrecept(PreceptDefOf.Funeral) as Precept_Ritual;
 			// The funeral is added only when the ideo's precept exists and the player's faction
 			// holds that ideo. The pawn must be from the player's home faction or a slave, be a
 			// free colonist, not be kidnapped and not already have an obligation.
-			if (precept_Ritual == null || !Faction.OfPlayer.ideos.Has(precept_Ritual.ideo) || (pawn.HomeFaction != Faction.OfPlayer && !pawn.IsSlave) || !pawn.IsFreeColonist || KidnapUtility.IsKidnapped(pawn) || HasObligationFor(precept_Ritual, pawn))
+			if (funeral == null || !Faction.OfPlayer.ideos.Has(funeral.ideo) || (pawn.HomeFaction != Faction.OfPlayer && !pawn.IsSlave) || !pawn.IsFreeColonist || KidnapUtility.IsKidnapped(pawn) || HasObligationFor(funeral, pawn))
 			{
 				return;
 			}
 			// This goes through the AddObligation prefix above, so it is still blocked if an
 			// anchor asks for suppression. Slaves get the obligation without a letter.
-			precept_Ritual.AddObligation(new RitualObligation(precept_Ritual, pawn, true)
+			funeral.AddObligation(new RitualObligation(funeral, pawn, true)
 			{
 				sendLetter = !pawn.IsSlave
 			});
@@ -716,8 +716,8 @@ namespace DryadXenotypeRework
 
 		private static void TryAddNoCorpseFuneral(Pawn pawn)
 		{
-			Precept_Ritual precept_Ritual = pawn.Ideo?.GetPrecept(PreceptDefOf.FuneralNoCorpse) as Precept_Ritual;
-			if (precept_Ritual == null || !Faction.OfPlayer.ideos.Has(precept_Ritual.ideo) || pawn.HomeFaction != Faction.OfPlayer || !pawn.IsFreeNonSlaveColonist || KidnapUtility.IsKidnapped(pawn) || (ModsConfig.AnomalyActive && (pawn.IsCreepJoiner || pawn.IsSubhuman || pawn.health.hediffSet.HasHediff(HediffDefOf.ShamblerCorpse))) || HasObligationFor(precept_Ritual, pawn))
+			Precept_Ritual noCorpseFuneral = pawn.Ideo?.GetPrecept(PreceptDefOf.FuneralNoCorpse) as Precept_Ritual;
+			if (noCorpseFuneral == null || !Faction.OfPlayer.ideos.Has(noCorpseFuneral.ideo) || pawn.HomeFaction != Faction.OfPlayer || !pawn.IsFreeNonSlaveColonist || KidnapUtility.IsKidnapped(pawn) || (ModsConfig.AnomalyActive && (pawn.IsCreepJoiner || pawn.IsSubhuman || pawn.health.hediffSet.HasHediff(HediffDefOf.ShamblerCorpse))) || HasObligationFor(noCorpseFuneral, pawn))
 			{
 				return;
 			}
@@ -725,7 +725,7 @@ namespace DryadXenotypeRework
 			// never gets both kinds.
 			if (!HasObligationFor(pawn.Ideo?.GetPrecept(PreceptDefOf.Funeral) as Precept_Ritual, pawn))
 			{
-				precept_Ritual.AddObligation(new RitualObligation(precept_Ritual, pawn, true));
+				noCorpseFuneral.AddObligation(new RitualObligation(noCorpseFuneral, pawn, true));
 			}
 		}
 
@@ -778,17 +778,16 @@ namespace DryadXenotypeRework
 			// The first of the three targets that is a pawn, or a corpse with an inner pawn, names
 			// the obligation's pawn.
 			pawn = PawnFromTarget(obligation.targetA) ?? PawnFromTarget(obligation.targetB) ?? PawnFromTarget(obligation.targetC);
-			return !(pawn == null);
+			return pawn != null;
 		}
 
 		private static Pawn PawnFromTarget(TargetInfo target)
 		{
-			Thing thing = target.Thing;
-			return thing switch
+			return target.Thing switch
 			{
-				Pawn pawn => pawn, 
-				Corpse corpse => corpse.InnerPawn, 
-				_ => null, 
+				Pawn pawn => pawn,
+				Corpse corpse => corpse.InnerPawn,
+				_ => null
 			};
 		}
 	}
@@ -830,7 +829,7 @@ namespace DryadXenotypeRework
 		{
 			// Builds the death text and appends a note if the pawn was lent to a faction through a
 			// quest; that quest is then linked to the letter.
-			TaggedString taggedString = HealthUtility.GetDiedLetterText(pawn, dinfo, hediff);
+			TaggedString letterText = HealthUtility.GetDiedLetterText(pawn, dinfo, hediff);
 			Quest quest = null;
 			if (pawn.IsBorrowedByAnyFaction())
 			{
@@ -838,51 +837,51 @@ namespace DryadXenotypeRework
 				{
 					if (lendPart.LentColonistsListForReading.Contains(pawn))
 					{
-						taggedString += "\n\n" + "LentColonistDied".Translate(pawn.Named("PAWN"), lendPart.lendColonistsToFaction.Named("FACTION"));
+						letterText += "\n\n" + "LentColonistDied".Translate(pawn.Named("PAWN"), lendPart.lendColonistsToFaction.Named("FACTION"));
 						quest = lendPart.quest;
 						break;
 					}
 				}
 			}
-			taggedString = taggedString.AdjustedFor(pawn);
+			letterText = letterText.AdjustedFor(pawn);
 			// Player pawns get a death letter. Anyone else only gets a pawn-death message.
 			if (pawn.Faction == Faction.OfPlayer)
 			{
-				TaggedString taggedString2 = "Death".Translate() + ": " + pawn.LabelShortCap;
+				TaggedString letterLabel = "Death".Translate() + ": " + pawn.LabelShortCap;
 				if (caravan != null)
 				{
 					Messages.Message("MessageCaravanDeathCorpseAddedToInventory".Translate(pawn.Named("PAWN")), caravan, MessageTypeDefOf.PawnDeath);
 				}
-				Hediff_DeathRefusal firstHediff = pawn.health.hediffSet.GetFirstHediff<Hediff_DeathRefusal>();
+				Hediff_DeathRefusal deathRefusal = pawn.health.hediffSet.GetFirstHediff<Hediff_DeathRefusal>();
 				// Ideo precept text is added only when there is no death refusal hediff; in that
 				// case the self-resurrect line is added instead.
-				if (pawn.Ideo != null && firstHediff == null)
+				if (pawn.Ideo != null && deathRefusal == null)
 				{
-					foreach (Precept precepts in pawn.Ideo.PreceptsListForReading)
+					foreach (Precept precept in pawn.Ideo.PreceptsListForReading)
 					{
 						// Funeral precepts are skipped, so the letter does not prompt for a
 						// funeral that is still on hold.
-						if (!DryadFuneralObligationUtility.IsFuneralPreceptDef(precepts.def) && !string.IsNullOrWhiteSpace(precepts.def.extraTextPawnDeathLetter))
+						if (!DryadFuneralObligationUtility.IsFuneralPreceptDef(precept.def) && !string.IsNullOrWhiteSpace(precept.def.extraTextPawnDeathLetter))
 						{
-							taggedString += "\n\n" + precepts.def.extraTextPawnDeathLetter.Formatted(pawn.Named("PAWN"));
+							letterText += "\n\n" + precept.def.extraTextPawnDeathLetter.Formatted(pawn.Named("PAWN"));
 						}
 					}
 				}
-				if (firstHediff != null)
+				if (deathRefusal != null)
 				{
-					taggedString += "\n\n" + "SelfResurrectText".Translate(pawn.Named("PAWN"));
+					letterText += "\n\n" + "SelfResurrectText".Translate(pawn.Named("PAWN"));
 				}
 				// Named animals get their kind label appended to the letter title.
 				if (pawn.Name != null && !pawn.Name.Numerical && pawn.RaceProps.Animal)
 				{
-					taggedString2 += " (" + pawn.KindLabel + ")";
+					letterLabel += " (" + pawn.KindLabel + ")";
 				}
-				pawn.relations?.CheckAppendBondedAnimalDiedInfo(ref taggedString, ref taggedString2);
-				Find.LetterStack.ReceiveLetter(taggedString2, taggedString, LetterDefOf.Death, pawn, null, quest);
+				pawn.relations?.CheckAppendBondedAnimalDiedInfo(ref letterText, ref letterLabel);
+				Find.LetterStack.ReceiveLetter(letterLabel, letterText, LetterDefOf.Death, pawn, null, quest);
 			}
 			else
 			{
-				Messages.Message(taggedString, pawn, MessageTypeDefOf.PawnDeath);
+				Messages.Message(letterText, pawn, MessageTypeDefOf.PawnDeath);
 			}
 		}
 	}
