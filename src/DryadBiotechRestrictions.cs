@@ -501,16 +501,16 @@ namespace DryadXenotypeRework
 
             // If the caster is not on a map, the chain yields null and the menu shows only the
             // no-pawns entry.
-            List<Pawn> colonistsAndPrisoners = caster
+            List<Pawn> playerFactionPawns = caster
                 .MapHeld
                 ?.mapPawns
                 ?.SpawnedPawnsInFaction(Faction.OfPlayer);
 
-            if (colonistsAndPrisoners != null)
+            if (playerFactionPawns != null)
             {
-                for (int i = 0; i < colonistsAndPrisoners.Count; i++)
+                for (int i = 0; i < playerFactionPawns.Count; i++)
                 {
-                    Pawn absorber = colonistsAndPrisoners[i];
+                    Pawn absorber = playerFactionPawns[i];
 
                     if (absorber.genes == null ||
                         !absorber.IsColonistPlayerControlled ||
