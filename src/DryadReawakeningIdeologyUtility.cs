@@ -22,7 +22,7 @@ namespace DryadXenotypeRework
         internal static void TryApplyIdeologyMemory(Pawn recipient, Pawn revivedPawn)
         {
             // Pawns without an ideology get nothing.
-            if (Verse.ModsConfig.IdeologyActive == false || !(recipient.Ideo is Ideo ideo))
+            if (!ModsConfig.IdeologyActive || !(recipient.Ideo is Ideo ideo))
             {
                 return;
             }
