@@ -13,8 +13,6 @@ namespace DryadXenotypeRework
 {
     public sealed class DryadSeedProductionExtension : DefModExtension
     {
-        private const int TicksPerDay = 60000;
-
         public ThingDef thingDef;
         /// <summary>
         /// The default range is 14 to 16 days.
@@ -37,7 +35,7 @@ namespace DryadXenotypeRework
 
             int lowerBound = Math.Max(1, configuredDays - 1);
             int upperBound = Math.Min(60, configuredDays + 1);
-            return new IntRange(lowerBound * TicksPerDay, upperBound * TicksPerDay);
+            return new IntRange(lowerBound * GenDate.TicksPerDay, upperBound * GenDate.TicksPerDay);
         }
     }
 
