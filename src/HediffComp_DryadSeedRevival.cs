@@ -858,13 +858,13 @@ namespace DryadXenotypeRework
         }
 
         /// <summary>
-        /// A false capturedFactionState means nothing was captured, so nothing changes; a captured
+        /// A false factionCaptured means nothing was captured, so nothing changes; a captured
         /// null faction is applied as null. Spawned pawns go through SetFaction, unspawned ones
         /// through SetFactionDirect.
         /// </summary>
-        internal static void RestoreCapturedFaction(Pawn pawn, Faction capturedFaction, bool capturedFactionState)
+        internal static void RestoreCapturedFaction(Pawn pawn, Faction capturedFaction, bool factionCaptured)
         {
-            if (pawn == null || !capturedFactionState || pawn.Faction == capturedFaction)
+            if (pawn == null || !factionCaptured || pawn.Faction == capturedFaction)
             {
                 return;
             }
@@ -889,7 +889,7 @@ namespace DryadXenotypeRework
             Lord originalTradeLord = null,
             DryadOffMapOriginState originState = null,
             Faction capturedFaction = null,
-            bool capturedFactionState = false)
+            bool factionCaptured = false)
         {
             WorldPawns worldPawns = Find.WorldPawns;
             if (pawn == null || worldPawns == null)
@@ -897,7 +897,7 @@ namespace DryadXenotypeRework
                 return;
             }
 
-            RestoreCapturedFaction(pawn, capturedFaction, capturedFactionState);
+            RestoreCapturedFaction(pawn, capturedFaction, factionCaptured);
             if (TryRestoreToTradeLord(pawn, originalTradeLord, originState))
             {
                 if (worldPawns.Contains(pawn))
@@ -914,7 +914,7 @@ namespace DryadXenotypeRework
             }
 
             worldPawns.PassToWorld(pawn, PawnDiscardDecideMode.KeepForever);
-            RestoreCapturedFaction(pawn, capturedFaction, capturedFactionState);
+            RestoreCapturedFaction(pawn, capturedFaction, factionCaptured);
             if (originalCaravan == null || originalCaravan.ContainsPawn(pawn))
             {
                 return;
@@ -924,7 +924,7 @@ namespace DryadXenotypeRework
             if (Find.WorldObjects?.Caravans?.Contains(originalCaravan) == true)
             {
                 originalCaravan.AddPawn(pawn, false);
-                RestoreCapturedFaction(pawn, capturedFaction, capturedFactionState);
+                RestoreCapturedFaction(pawn, capturedFaction, factionCaptured);
             }
         }
 
