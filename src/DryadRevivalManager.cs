@@ -271,13 +271,11 @@ namespace DryadXenotypeRework
                         continue;
                     }
 
-                    // When TryGetRegisteredAnchor returns true, the pawn and anchor are both
-                    // non-null, so the extra checks here never change the outcome.
-                    if (TryGetRegisteredAnchor(corpse.InnerPawn, out IDryadSeedAnchor anchor) && corpse.InnerPawn != null)
+                    if (TryGetRegisteredAnchor(corpse.InnerPawn, out IDryadSeedAnchor anchor))
                     {
                         // The anchor is primed on its corpse before the pawn is registered. A pawn
                         // already in the loaded list is not added twice.
-                        anchor?.PrimeExistingCorpse();
+                        anchor.PrimeExistingCorpse();
                         RegisterPendingPawn(corpse.InnerPawn);
                     }
                 }
@@ -293,9 +291,9 @@ namespace DryadXenotypeRework
             // to stay registered also gets registered.
             foreach (Pawn pawn in worldPawns.AllPawnsAliveOrDead)
             {
-                if (pawn != null && TryGetRegisteredAnchor(pawn, out IDryadSeedAnchor anchor))
+                if (TryGetRegisteredAnchor(pawn, out IDryadSeedAnchor anchor))
                 {
-                    anchor?.PrimeExistingCorpse();
+                    anchor.PrimeExistingCorpse();
                     RegisterPendingPawn(pawn);
                 }
             }
